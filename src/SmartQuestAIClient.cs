@@ -114,7 +114,7 @@ namespace SmartQuestGenerator
         public async Task<string> QueryAsync(string prompt, CancellationToken cancellationToken = default)
         {
             // A disabled provider or missing settings returns null without any network call.
-            if (_settings == null || _settings.Provider == LLMProvider.Disabled)
+            if (_settings == null || _settings.Provider == SQGAIProvider.None)
             {
                 Log.Warning("[SmartQuestGenerator] LLM disabled or not configured");
                 return null;
