@@ -107,8 +107,8 @@ namespace Verse
 
     public class StatWorker
     {
-        private readonly Dictionary<Thing, float> cache = new Dictionary<Thing, float>();
-        public void ClearCacheForThing(Thing thing) => cache.Remove(thing);
+        /// <summary>The stand-in computes no stat values, so there is no cache to clear.</summary>
+        public void ClearCacheForThing(Thing thing) { }
     }
 }
 

@@ -4,7 +4,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Xml.Linq;
 using RimWorld;
 using RimWorld.Planet;
 
@@ -50,6 +49,7 @@ namespace Verse
         public static FactionManager FactionManager => Current.Game.factionManager;
         public static LetterStack LetterStack => Current.Game.letterStack;
         public static WindowStack WindowStack { get; } = new WindowStack();
+        public static Map AnyPlayerHomeMap => Maps.FirstOrDefault(m => m.Parent is Settlement && m.Parent.Faction.IsPlayer);
     }
 
     public static class Messages
@@ -109,13 +109,11 @@ namespace Verse
             return game;
         }
 
-        public static Map HomeMap => Find.Maps.First(m => m.Parent is Settlement);
-
         public static Pawn MakeColonist(string name, Gender gender = Gender.Male)
         {
             var pawn = new Pawn { Name = new NameSingle(name), gender = gender };
             pawn.SetFaction(Faction.OfPlayer);
-            Spawn(pawn, HomeMap);
+            Spawn(pawn, Find.AnyPlayerHomeMap);
             return pawn;
         }
 
@@ -183,37 +181,25 @@ namespace Verse
         }
 
         /// <summary>Saves the tick count and every game component through Scribe.</summary>
-        public static void SaveGame(string path)
-        {
-            Scribe.SaveFile(path, "savegame", () =>
-            {
-                int ticks = Find.TickManager.TicksGame;
-                Scribe_Values.Look(ref ticks, "ticksGame");
-                var components = Current.Game.components;
-                Scribe_Collections.Look(ref components, "components", LookMode.Deep);
-            });
-        }
+        public static void SaveGame(string path) => Scribe.SaveFile(path, "savegame", ExposeGame);
 
         /// <summary>
-        /// Loads a saved file into the current world: fresh components built from the file,
-        /// references resolved against the world objects present, then LoadedGame.
+        /// Loads a saved file into the current world: fresh components built from the file through
+        /// their (Game) constructor, references resolved against the world objects present, then
+        /// LoadedGame.
         /// </summary>
         public static void LoadGame(string path)
         {
             var game = Current.Game;
-            Scribe.LoadFile(path, () =>
-            {
-                Scribe_Values.Look(ref game.tickManager.TicksGame, "ticksGame");
-                game.components.Clear();
-                foreach (var li in Scribe.Child("components").Elements("li"))
-                {
-                    var type = GenTypes.GetTypeInAnyAssembly((string)li.Attribute("Class"));
-                    var component = (GameComponent)Activator.CreateInstance(type, game);
-                    game.components.Add(component);
-                    Scribe.ExposeIn(component, li);
-                }
-            }, Find.WorldObjects.AllWorldObjects);
+            Scribe.LoadFile(path, ExposeGame, Find.WorldObjects.AllWorldObjects);
             foreach (var component in game.components) component.LoadedGame();
+        }
+
+        private static void ExposeGame()
+        {
+            var game = Current.Game;
+            Scribe_Values.Look(ref game.tickManager.TicksGame, "ticksGame");
+            Scribe_Collections.Look(ref game.components, "components", LookMode.Deep, game);
         }
     }
 }

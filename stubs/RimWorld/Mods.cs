@@ -5,7 +5,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -21,7 +20,6 @@ namespace Verse
         public string RootDir;
         public string Name;
         public string PackageId;
-        public string Description;
         public List<Assembly> assemblies = new List<Assembly>();
         public string FolderName => Path.GetFileName(RootDir.TrimEnd(Path.DirectorySeparatorChar, '/'));
     }
@@ -66,8 +64,6 @@ namespace Verse
         /// <summary>Host setting: the language whose Keyed strings are loaded.</summary>
         public static string ActiveLanguage = "ChineseSimplified";
 
-        public static List<ModContentPack> RunningModsListForReading => runningMods;
-
         public static T GetMod<T>() where T : Mod => mods.OfType<T>().FirstOrDefault();
 
         /// <summary>
@@ -83,7 +79,6 @@ namespace Verse
                 RootDir = Path.GetFullPath(rootDir),
                 Name = (string)about.Element("name"),
                 PackageId = (string)about.Element("packageId"),
-                Description = (string)about.Element("description"),
             };
             pack.assemblies.AddRange(assemblies);
             runningMods.RemoveAll(m => m.PackageId == pack.PackageId);

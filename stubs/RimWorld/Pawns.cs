@@ -60,17 +60,14 @@ namespace Verse
 
     public class Map
     {
-        public MapPawns mapPawns;
+        public MapPawns mapPawns = new MapPawns();
         public MapParent Parent;
-        public Map() { mapPawns = new MapPawns(this); }
         public PlanetTile Tile => Parent?.Tile ?? PlanetTile.Invalid;
     }
 
     public class MapPawns
     {
-        private readonly Map map;
         internal readonly List<Pawn> pawns = new List<Pawn>();
-        public MapPawns(Map map) { this.map = map; }
         public List<Pawn> AllPawns => pawns.ToList();
         public List<Pawn> FreeColonists => pawns.Where(p => p.IsColonist && !p.Dead).ToList();
         public int FreeColonistsSpawnedCount => FreeColonists.Count;
@@ -177,14 +174,12 @@ namespace RimWorld
         public TraitDef def;
         public int Degree;
         public Trait(TraitDef def, int degree = 0, bool forced = false) { this.def = def; Degree = degree; }
-        public string LabelCap => def.LabelCap;
     }
 
     public class TraitSet
     {
         public List<Trait> allTraits = new List<Trait>();
         public void GainTrait(Trait trait, bool suppressConflicts = false) => allTraits.Add(trait);
-        public bool HasTrait(TraitDef def) => allTraits.Any(t => t.def == def);
     }
 
     public class Pawn_StoryTracker { public TraitSet traits = new TraitSet(); }
@@ -214,7 +209,6 @@ namespace RimWorld
         public Pawn otherPawn;
         public int age;
         public ThoughtStage CurStage => def.stages.FirstOrDefault();
-        public virtual float MoodOffset() => CurStage?.baseMoodEffect ?? 0f;
     }
 
     public class Thought_MemorySocial : Thought_Memory

@@ -124,14 +124,14 @@ namespace Verse
             return element;
         }
 
-        internal static T LoadItem<T>(XElement element, LookMode lookMode)
+        internal static T LoadItem<T>(XElement element, LookMode lookMode, object[] ctorArgs = null)
         {
             if (element == null || (string)element.Attribute("IsNull") == "True") return default;
             if (lookMode == LookMode.Deep)
             {
                 var className = (string)element.Attribute("Class");
                 var type = className == null ? typeof(T) : GenTypes.GetTypeInAnyAssembly(className) ?? typeof(T);
-                var obj = (T)Activator.CreateInstance(type, true);
+                var obj = (T)(ctorArgs == null || ctorArgs.Length == 0 ? Activator.CreateInstance(type, true) : Activator.CreateInstance(type, ctorArgs));
                 ExposeIn((IExposable)obj, element);
                 return obj;
             }
@@ -165,7 +165,7 @@ namespace Verse
             if (Scribe.mode == LoadSaveMode.Saving)
                 Scribe.node.Add(Scribe.SaveItem(label, target, LookMode.Deep));
             else if (Scribe.mode == LoadSaveMode.LoadingVars)
-                target = Scribe.LoadItem<T>(Scribe.Child(label), LookMode.Deep);
+                target = Scribe.LoadItem<T>(Scribe.Child(label), LookMode.Deep, ctorArgs);
         }
     }
 
@@ -197,7 +197,7 @@ namespace Verse
                 var element = Scribe.Child(label);
                 list = element == null || (string)element.Attribute("IsNull") == "True"
                     ? null
-                    : element.Elements("li").Select(li => Scribe.LoadItem<T>(li, lookMode)).ToList();
+                    : element.Elements("li").Select(li => Scribe.LoadItem<T>(li, lookMode, ctorArgs)).ToList();
             }
         }
 

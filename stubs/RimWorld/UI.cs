@@ -60,7 +60,6 @@ namespace Verse
     {
         public Rect windowRect;
         public bool doCloseX;
-        public bool doCloseButton;
         public bool draggable;
         public bool closeOnAccept = true;
         public bool closeOnClickedOutside;
@@ -69,7 +68,6 @@ namespace Verse
         public bool forcePause;
         public virtual Vector2 InitialSize => new Vector2(500f, 500f);
         protected virtual float Margin => 18f;
-        public bool IsOpen => Find.WindowStack.Windows.Contains(this);
 
         public abstract void DoWindowContents(Rect inRect);
         public virtual void PreOpen() { }
@@ -110,7 +108,6 @@ namespace Verse
         }
 
         public T WindowOfType<T>() where T : Window => windows.OfType<T>().FirstOrDefault();
-        public bool IsOpen<T>() where T : Window => WindowOfType<T>() != null;
 
         internal void DrawFrame()
         {
@@ -121,7 +118,7 @@ namespace Verse
     public class Dialog_ModSettings : Window
     {
         private readonly Mod mod;
-        public Dialog_ModSettings(Mod mod) { this.mod = mod; doCloseButton = true; }
+        public Dialog_ModSettings(Mod mod) { this.mod = mod; }
         public override Vector2 InitialSize => new Vector2(900f, 700f);
         public override void DoWindowContents(Rect inRect) => mod.DoSettingsWindowContents(new Rect(0f, 40f, inRect.width, inRect.height - 40f));
         /// <summary>Closing writes the mod's settings, as the game does.</summary>

@@ -13,7 +13,6 @@ namespace RimWorld.Planet
         public int tileId;
         public PlanetTile(int tileId) { this.tileId = tileId; }
         public static PlanetTile Invalid => new PlanetTile(-1);
-        public bool Valid => tileId >= 0;
         public static implicit operator int(PlanetTile tile) => tile.tileId;
         public static implicit operator PlanetTile(int tileId) => new PlanetTile(tileId);
         public static bool operator ==(PlanetTile a, PlanetTile b) => a.tileId == b.tileId;
@@ -27,7 +26,6 @@ namespace RimWorld.Planet
     public class WorldObjectComp
     {
         public WorldObject parent;
-        public virtual void PostExposeData() { }
     }
 
     public class TimeoutComp : WorldObjectComp
@@ -37,10 +35,9 @@ namespace RimWorld.Planet
         public bool Passed => Active && Find.TickManager.TicksGame >= timeoutEndTick;
         public int TicksLeft => Active ? Math.Max(0, timeoutEndTick - Find.TickManager.TicksGame) : 0;
         public void StartTimeout(int ticks) => timeoutEndTick = Find.TickManager.TicksGame + ticks;
-        public override void PostExposeData() => Scribe_Values.Look(ref timeoutEndTick, "timeoutEndTick", -1);
     }
 
-    public class WorldObject : ILoadReferenceable, IExposable
+    public class WorldObject : ILoadReferenceable
     {
         private static int nextId;
         public int ID = nextId++;
@@ -54,15 +51,6 @@ namespace RimWorld.Planet
         public void SetFaction(Faction faction) => factionInt = faction;
         public T GetComponent<T>() where T : WorldObjectComp => comps.OfType<T>().FirstOrDefault();
         public string GetUniqueLoadID() => "WorldObject_" + ID;
-
-        public virtual void ExposeData()
-        {
-            Scribe_Values.Look(ref ID, "id");
-            int tile = Tile;
-            Scribe_Values.Look(ref tile, "tile", -1);
-            Tile = tile;
-            foreach (var comp in comps) comp.PostExposeData();
-        }
     }
 
     public class MapParent : WorldObject
@@ -83,7 +71,6 @@ namespace RimWorld.Planet
     {
         public List<SitePart> parts = new List<SitePart>();
         public Site() { comps.Add(new TimeoutComp { parent = this }); }
-        public float ActualThreatPoints => parts.Sum(p => p.threatPoints);
     }
 
     public class Settlement : MapParent { }
@@ -99,7 +86,6 @@ namespace RimWorld.Planet
         private readonly List<WorldObject> objects = new List<WorldObject>();
         public List<WorldObject> AllWorldObjects => objects;
         public List<Caravan> Caravans => objects.OfType<Caravan>().ToList();
-        public List<Site> Sites => objects.OfType<Site>().ToList();
 
         public void Add(WorldObject o)
         {
@@ -130,8 +116,6 @@ namespace RimWorld.Planet
         public WorldObject WorldObject;
         public GlobalTargetInfo(WorldObject worldObject) { WorldObject = worldObject; }
         public static GlobalTargetInfo Invalid => default;
-        public bool IsValid => WorldObject != null;
-        public PlanetTile Tile => WorldObject?.Tile ?? PlanetTile.Invalid;
     }
 
     public enum TileFinderMode { Random, Near, Furthest }
@@ -147,7 +131,7 @@ namespace RimWorld.Planet
             TileFinderMode tileFinderMode = TileFinderMode.Near, bool exitOnFirstTileFound = false)
         {
             tile = PlanetTile.Invalid;
-            var home = Find.Maps.FirstOrDefault(m => m.Parent?.Faction != null && m.Parent.Faction.IsPlayer);
+            var home = Find.AnyPlayerHomeMap;
             if (home == null) return false;
             var world = Current.Game.World;
             var candidates = new List<int>();
