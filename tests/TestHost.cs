@@ -1,6 +1,11 @@
 // Test helper: loads the mod from the repo root through the game stand-in, with a fresh settings folder.
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using ChatServer;
 using Verse;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
@@ -25,6 +30,28 @@ namespace SmartQuestGenerator.Tests
             LoadedModManager.ConfigFolder = Path.Combine(Path.GetTempPath(), "sqg-tests-" + Guid.NewGuid().ToString("N"));
             Log.Print = false;
             return LoadedModManager.LoadMod(RepoRoot, typeof(SmartQuestGeneratorMod).Assembly);
+        }
+
+        /// <summary>The chat server stand-in on a free port of this machine, answering with the reply file.</summary>
+        public static ChatCompletionsServer StartChatServer(string replyFile, string key = "sk-test")
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return new ChatCompletionsServer(port, key, replyFile);
+        }
+
+        /// <summary>Waits up to 20 s for the first message, shown after <paramref name="before"/> of them, that starts with the prefix.</summary>
+        public static string WaitForMessage(string prefix, int before = 0)
+        {
+            for (int i = 0; i < 400; i++)
+            {
+                var found = Messages.Snapshot().Skip(before).FirstOrDefault(m => m.StartsWith(prefix));
+                if (found != null) return found;
+                Thread.Sleep(50);
+            }
+            return null;
         }
     }
 }
