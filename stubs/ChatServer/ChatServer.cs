@@ -25,6 +25,9 @@ namespace ChatServer
         /// <summary>The chat-completions address to put in the mod's settings.</summary>
         public string Address { get; }
 
+        /// <summary>The body of the last request received.</summary>
+        public string LastRequest { get; private set; }
+
         public ChatCompletionsServer(int port, string key, string replyFile)
         {
             this.key = key;
@@ -51,6 +54,7 @@ namespace ChatServer
         private void Answer(HttpListenerContext context)
         {
             string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+            LastRequest = body;
             Console.WriteLine($"[chat-server] {context.Request.HttpMethod} {context.Request.Url.AbsolutePath}\n{body}");
             object reply;
             if (context.Request.HttpMethod != "POST") {
