@@ -15,8 +15,6 @@ namespace SmartQuestGenerator.Tests
 {
     public class QuestChainGenerationTests
     {
-        private static readonly string ReplyFile = Path.Combine(TestHost.RepoRoot, "example", "reply.json");
-
         /// <summary>A new game with 阿明 and 小雪 (opinion of her as given), the settings pointing at the server, and 阿明's persona editor open.</summary>
         private static (Pawn colonist, Pawn partner, PersonaEditorWindow editor) StartGame(ChatCompletionsServer server, int opinion = 80)
         {
@@ -52,8 +50,8 @@ namespace SmartQuestGenerator.Tests
         [Fact]
         public void GenerateButtonTurnsTheServersReplyIntoAChainWhoseFirstQuestGetsASite()
         {
-            using var server = TestHost.StartChatServer(ReplyFile);
-            var (colonist, partner, editor) = StartGame(server);
+            using var server = TestHost.StartChatServer(TestHost.ReplyFile);
+            var (colonist, _, editor) = StartGame(server);
             var quest = Generate();
 
             var request = JsonNode.Parse(server.LastRequest);
@@ -115,7 +113,7 @@ namespace SmartQuestGenerator.Tests
 
         private static string Edited(Action<JsonNode> edit)
         {
-            var chain = JsonNode.Parse(File.ReadAllText(ReplyFile));
+            var chain = JsonNode.Parse(File.ReadAllText(TestHost.ReplyFile));
             edit(chain);
             return chain.ToJsonString();
         }
@@ -123,7 +121,7 @@ namespace SmartQuestGenerator.Tests
         [Fact]
         public void RepliesAreParsedFromFencesOrSurroundingTextWithLenientTypesAndStayFlagsAndRejectedWhenNotAnObject()
         {
-            var text = File.ReadAllText(ReplyFile);
+            var text = File.ReadAllText(TestHost.ReplyFile);
             foreach (var reply in new[] { "```json\n" + text + "\n```", "好的，任务如下：\n" + text + "\n希望你喜欢。", "```\n" + text + "```" })
             {
                 var data = Parse(reply);
@@ -166,7 +164,7 @@ namespace SmartQuestGenerator.Tests
         [Fact]
         public void SecretsButtonOpensTheUnlockedSecretsOnceTheFirstQuestIsCompleted()
         {
-            using var server = TestHost.StartChatServer(ReplyFile);
+            using var server = TestHost.StartChatServer(TestHost.ReplyFile);
             var (colonist, partner, editor) = StartGame(server);
             var quest = Generate();
             UIInput.Click("秘密");

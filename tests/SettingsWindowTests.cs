@@ -1,4 +1,3 @@
-using System.IO;
 using Verse;
 using Xunit;
 
@@ -90,7 +89,7 @@ namespace SmartQuestGenerator.Tests
         public void TestConnectionReachesTheChatServerWithTheKey()
         {
             TestHost.LoadMod();
-            using var server = TestHost.StartChatServer(Path.Combine(TestHost.RepoRoot, "example", "reply.json"), "sk-right");
+            using var server = TestHost.StartChatServer(TestHost.ReplyFile, "sk-right");
             var settings = SmartQuestGeneratorSettings.Get();
             settings.ApplyPreset(SQGAIProvider.Custom);
             (settings.ApiKey, settings.BaseUrl) = ("sk-right", server.Address);
@@ -118,7 +117,7 @@ namespace SmartQuestGenerator.Tests
             }
 
             string unreachable;
-            using (var server = TestHost.StartChatServer(Path.Combine(TestHost.RepoRoot, "example", "reply.json"), "sk-right"))
+            using (var server = TestHost.StartChatServer(TestHost.ReplyFile, "sk-right"))
             {
                 var rejected = Press("sk-wrong", server.Address, "连接");
                 Assert.StartsWith("连接失败: Unauthorized\n", rejected);

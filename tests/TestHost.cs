@@ -24,6 +24,9 @@ namespace SmartQuestGenerator.Tests
             }
         }
 
+        /// <summary>The example's reply: a five-quest chain with an ending of both outcomes.</summary>
+        public static string ReplyFile => Path.Combine(RepoRoot, "example", "reply.json");
+
         /// <summary>Loads the mod as the game does, its settings kept in a new temporary folder.</summary>
         public static ModContentPack LoadMod()
         {
