@@ -6,7 +6,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using ChatServer;
+using RimWorld;
 using Verse;
+using Xunit;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -43,6 +45,36 @@ namespace SmartQuestGenerator.Tests
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             return new ChatCompletionsServer(port, key, replyFile);
+        }
+
+        /// <summary>
+        /// A new game with 阿明 and 小雪 at the given opinions of each other, and 阿明's chain parsed
+        /// from the example reply, queued on the game component and registered by the next ticks, as a
+        /// generated chain is. Returns its first quest.
+        /// </summary>
+        public static (Pawn colonist, Pawn partner, ActiveQuest quest) NewChain(int opinion = 80, int partnersOpinion = 75)
+        {
+            LoadMod();
+            Host.NewGame();
+            var colonist = Host.MakeColonist("阿明");
+            var partner = Host.MakeColonist("小雪", Gender.Female);
+            Host.Relate(colonist, partner, PawnRelationDefOf.Lover, opinion, partnersOpinion);
+            var data = SideQuestSystem.ParseAIResponse(File.ReadAllText(ReplyFile), colonist, partner, "沉默寡言的老兵。");
+            Current.Game.GetComponent<SmartQuestGameComponent>().EnqueueQuestData(colonist, data);
+            Host.Tick(60);
+            return (colonist, partner, Assert.Single(QuestManager.Instance.ActiveQuests));
+        }
+
+        /// <summary>Seeds Rand so that the next value it gives lies in [min, max).</summary>
+        public static void SeedNextValue(float min, float max)
+        {
+            for (int seed = 0; ; seed++)
+            {
+                Rand.Seed = seed;
+                float value = Rand.Value;
+                Rand.Seed = seed;
+                if (value >= min && value < max) return;
+            }
         }
 
         /// <summary>Waits up to 20 s for the first message, shown after <paramref name="before"/> of them, that starts with the prefix.</summary>
