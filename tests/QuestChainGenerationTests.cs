@@ -18,14 +18,8 @@ namespace SmartQuestGenerator.Tests
         /// <summary>A new game with 阿明 and 小雪 (opinion of her as given), the settings pointing at the server, and 阿明's persona editor open.</summary>
         private static (Pawn colonist, Pawn partner, PersonaEditorWindow editor) StartGame(ChatCompletionsServer server, int opinion = 80)
         {
-            TestHost.LoadMod();
-            var settings = SmartQuestGeneratorSettings.Get();
-            settings.ApplyPreset(SQGAIProvider.Custom);
-            (settings.ApiKey, settings.BaseUrl, settings.ModelName) = ("sk-test", server.Address, "test-model");
-            Host.NewGame();
-            var colonist = Host.MakeColonist("阿明");
-            var partner = Host.MakeColonist("小雪", Gender.Female);
-            Host.Relate(colonist, partner, PawnRelationDefOf.Lover, opinion, 75);
+            var (colonist, partner) = TestHost.NewGame(opinion);
+            TestHost.UseChatServer(server);
             PersonaService.SetPersonality(colonist, "沉默寡言的老兵。");
             PersonaService.SetPersonality(partner, "温柔而固执的医生。");
             var editor = new PersonaEditorWindow(colonist);
@@ -38,12 +32,7 @@ namespace SmartQuestGenerator.Tests
         {
             if (press) UIInput.Click("生成支线任务");
             UIInput.Frame();
-            for (int i = 0; i < 600 && QuestManager.Instance.ActiveQuests.Count == 0; i++)
-            {
-                Thread.Sleep(50);
-                Host.Tick(60);
-            }
-            return Assert.Single(QuestManager.Instance.ActiveQuests);
+            return TestHost.TickUntilFirstQuest();
         }
 
         // J4: 生成支线任务 queries the chat server and the next tick places the first quest of the parsed chain.

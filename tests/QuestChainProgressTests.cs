@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Threading;
 using RimWorld;
 using Verse;
 using Xunit;
@@ -155,27 +154,18 @@ namespace SmartQuestGenerator.Tests
         public void AutoModeStartsAChainForAColonistWithAClosePartnerAndUnlocksItDayByDay()
         {
             using var server = TestHost.StartChatServer(TestHost.ReplyFile);
-            TestHost.LoadMod();
-            var settings = SmartQuestGeneratorSettings.Get();
-            settings.ApplyPreset(SQGAIProvider.Custom);
-            (settings.ApiKey, settings.BaseUrl, settings.ModelName, settings.DebugMode) = ("sk-test", server.Address, "test-model", false);
-            Host.NewGame();
-            var colonist = Host.MakeColonist("阿明");
-            var partner = Host.MakeColonist("小雪", Gender.Female);
-            Host.Relate(colonist, partner, PawnRelationDefOf.Lover, 80, 60);
+            var (colonist, partner) = TestHost.NewGame(partnersOpinion: 60);
+            TestHost.UseChatServer(server);
+            SmartQuestGeneratorSettings.Get().DebugMode = false;
 
             Host.Tick(GenDate.TicksPerDay);
-            for (int i = 0; i < 400 && Manager.ActiveQuests.Count == 0; i++)
-            {
-                Thread.Sleep(50);
-                Host.Tick(60);
-            }
-            var first = Assert.Single(Manager.ActiveQuests);
+            var first = TestHost.TickUntilFirstQuest();
             Assert.Equal("阿明 - 搜集资源", first.QuestName);
             Assert.Contains("自动为阿明生成了支线任务链", Messages.Snapshot());
             var data = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist);
             int availableAt = data.NextQuestAvailableTick;
-            Assert.InRange(availableAt - Find.TickManager.TicksGame, GenDate.TicksPerDay - 60 * 400, 2 * GenDate.TicksPerDay);
+            // Placed during the last 60 ticks, with a wait of one or two days.
+            Assert.InRange(availableAt - Find.TickManager.TicksGame, GenDate.TicksPerDay - 60, 2 * GenDate.TicksPerDay);
 
             Manager.CompleteQuest(first);
             partner.relations.SetBaseOpinion(colonist, 70);

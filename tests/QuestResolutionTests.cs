@@ -81,10 +81,7 @@ namespace SmartQuestGenerator.Tests
             {
                 foreach (int level in new[] { below, edge })
                 {
-                    TestHost.LoadMod();
-                    Host.NewGame();
-                    var colonist = Host.MakeColonist("阿明");
-                    var partner = Host.MakeColonist("小雪", Gender.Female);
+                    var (colonist, partner) = TestHost.NewGame();
                     partner.skills.GetSkill(SkillDefOf.Medicine).Level = level;
                     var quest = QuestManager.Instance.CreateQuest(SideQuestType.RescueMedical, "阿明 - 救助他人（医疗）", "救治商人", "商人活了下来", "阿明", 2, false, "小雪");
                     Host.EnterSite(quest.QuestSite, new[] { colonist });

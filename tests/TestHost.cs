@@ -47,6 +47,25 @@ namespace SmartQuestGenerator.Tests
             return new ChatCompletionsServer(port, key, replyFile);
         }
 
+        /// <summary>The mod loaded and a new game with 阿明 and 小雪, lovers at the given opinions of each other.</summary>
+        public static (Pawn colonist, Pawn partner) NewGame(int opinion = 80, int partnersOpinion = 75)
+        {
+            LoadMod();
+            Host.NewGame();
+            var colonist = Host.MakeColonist("阿明");
+            var partner = Host.MakeColonist("小雪", Gender.Female);
+            Host.Relate(colonist, partner, PawnRelationDefOf.Lover, opinion, partnersOpinion);
+            return (colonist, partner);
+        }
+
+        /// <summary>Points the mod's settings at the chat server stand-in, with its key and a test model.</summary>
+        public static void UseChatServer(ChatCompletionsServer server)
+        {
+            var settings = SmartQuestGeneratorSettings.Get();
+            settings.ApplyPreset(SQGAIProvider.Custom);
+            (settings.ApiKey, settings.BaseUrl, settings.ModelName) = ("sk-test", server.Address, "test-model");
+        }
+
         /// <summary>
         /// A new game with 阿明 and 小雪 at the given opinions of each other, and 阿明's chain parsed
         /// from the example reply, queued on the game component and registered by the next ticks, as a
@@ -54,15 +73,22 @@ namespace SmartQuestGenerator.Tests
         /// </summary>
         public static (Pawn colonist, Pawn partner, ActiveQuest quest) NewChain(int opinion = 80, int partnersOpinion = 75)
         {
-            LoadMod();
-            Host.NewGame();
-            var colonist = Host.MakeColonist("阿明");
-            var partner = Host.MakeColonist("小雪", Gender.Female);
-            Host.Relate(colonist, partner, PawnRelationDefOf.Lover, opinion, partnersOpinion);
+            var (colonist, partner) = NewGame(opinion, partnersOpinion);
             var data = SideQuestSystem.ParseAIResponse(File.ReadAllText(ReplyFile), colonist, partner, "沉默寡言的老兵。");
             Current.Game.GetComponent<SmartQuestGameComponent>().EnqueueQuestData(colonist, data);
             Host.Tick(60);
             return (colonist, partner, Assert.Single(QuestManager.Instance.ActiveQuests));
+        }
+
+        /// <summary>Ticks while a generation runs in the background, until its queued chain has placed its first quest.</summary>
+        public static ActiveQuest TickUntilFirstQuest()
+        {
+            for (int i = 0; i < 600 && QuestManager.Instance.ActiveQuests.Count == 0; i++)
+            {
+                Thread.Sleep(50);
+                Host.Tick(60);
+            }
+            return Assert.Single(QuestManager.Instance.ActiveQuests);
         }
 
         /// <summary>Seeds Rand so that the next value it gives lies in [min, max).</summary>
