@@ -93,6 +93,7 @@ namespace Verse
         {
             var game = new Game();
             Current.Game = game;
+            Find.WindowStack.Windows.Clear(); // the play screen opens with no windows
             var player = new Faction { Name = "殖民地", isPlayer = true };
             var pirates = new Faction { Name = "海盗团" };
             pirates.hostileFactions.Add(player);
