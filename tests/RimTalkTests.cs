@@ -1,5 +1,3 @@
-using System;
-using System.IO;
 using System.Linq;
 using RimTalk.Service;
 using Verse;
@@ -32,10 +30,8 @@ namespace SmartQuestGenerator.Tests
         [Fact]
         public void ASecretUnlockedAfterALoadIsAnnouncedAndHandedToTheChatOnce()
         {
-            var (colonist, partner, _) = TestHost.NewChain();
-            var path = Path.Combine(Path.GetTempPath(), "sqg-" + Guid.NewGuid().ToString("N") + ".xml");
-            Host.SaveGame(path);
-            Host.LoadGame(path);
+            TestHost.NewChain();
+            var (colonist, partner) = TestHost.SaveAndLoad();
             Host.EnterSite(QuestManager.Instance.ActiveQuests[0].QuestSite, new[] { colonist, partner });
             int before = Messages.Snapshot().Count;
             Host.Tick(60);

@@ -91,6 +91,17 @@ namespace SmartQuestGenerator.Tests
             return Assert.Single(QuestManager.Instance.ActiveQuests);
         }
 
+        /// <summary>Saves the game to a temporary file and loads it as a fresh game; returns the loaded 阿明 and 小雪.</summary>
+        public static (Pawn colonist, Pawn partner) SaveAndLoad()
+        {
+            var path = Path.Combine(Path.GetTempPath(), "sqg-" + Guid.NewGuid().ToString("N") + ".xml");
+            Host.SaveGame(path);
+            Host.LoadGame(path);
+            File.Delete(path);
+            var colonists = Find.Maps.SelectMany(m => m.mapPawns.FreeColonists).ToList();
+            return (colonists.Single(p => p.LabelShort == "阿明"), colonists.Single(p => p.LabelShort == "小雪"));
+        }
+
         /// <summary>Seeds Rand so that the next value it gives lies in [min, max).</summary>
         public static void SeedNextValue(float min, float max)
         {

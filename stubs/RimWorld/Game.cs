@@ -181,25 +181,32 @@ namespace Verse
             return pawn;
         }
 
-        /// <summary>Saves the tick count and every game component through Scribe.</summary>
+        /// <summary>Saves the tick count, the factions, the world objects, the maps and every game component through Scribe.</summary>
         public static void SaveGame(string path) => Scribe.SaveFile(path, "savegame", ExposeGame);
 
         /// <summary>
-        /// Loads a saved file into the current world: fresh components built from the file through
-        /// their (Game) constructor, references resolved against the world objects present, then
-        /// LoadedGame.
+        /// Loads a saved file as a fresh game, as the game does: components built from the file
+        /// through their (Game) constructor, references resolved against the objects the file holds,
+        /// the world objects spawned, then LoadedGame.
         /// </summary>
-        public static void LoadGame(string path)
+        public static Game LoadGame(string path)
         {
-            var game = Current.Game;
-            Scribe.LoadFile(path, ExposeGame, Find.WorldObjects.AllWorldObjects);
+            var game = new Game();
+            Current.Game = game;
+            Find.WindowStack.Windows.Clear(); // the play screen opens with no windows
+            Scribe.LoadFile(path, ExposeGame);
+            foreach (var worldObject in game.World.worldObjects.objects) worldObject.Spawned = true;
             foreach (var component in game.components) component.LoadedGame();
+            return game;
         }
 
         private static void ExposeGame()
         {
             var game = Current.Game;
             Scribe_Values.Look(ref game.tickManager.TicksGame, "ticksGame");
+            Scribe_Collections.Look(ref game.factionManager.factions, "factions", LookMode.Deep);
+            Scribe_Collections.Look(ref game.World.worldObjects.objects, "worldObjects", LookMode.Deep);
+            Scribe_Collections.Look(ref game.Maps, "maps", LookMode.Deep);
             Scribe_Collections.Look(ref game.components, "components", LookMode.Deep, game);
         }
     }

@@ -1,5 +1,6 @@
 // Stand-in for the game's things, pawns and their trackers (relations and opinions, skills, traits,
-// social memories), factions and maps: only what the mod calls, doing that work for real.
+// social memories), factions and maps: only what the mod calls, doing that work for real, and
+// saved with the game through Scribe.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,7 +20,7 @@ namespace Verse
         public override string ToStringShort => name;
     }
 
-    public class Thing : ILoadReferenceable
+    public class Thing : ILoadReferenceable, IExposable
     {
         private static int nextId;
         public int thingIDNumber = nextId++;
@@ -28,6 +29,13 @@ namespace Verse
         public bool Spawned => Map != null;
         public virtual string LabelShort => label;
         public string GetUniqueLoadID() => "Thing_" + thingIDNumber;
+
+        public virtual void ExposeData()
+        {
+            Scribe_Values.Look(ref thingIDNumber, "id");
+            nextId = Math.Max(nextId, thingIDNumber + 1); // new things after a load take ids the save does not hold
+            Scribe_Values.Look(ref label, "label");
+        }
     }
 
     public class RaceProperties { public bool Humanlike = true; }
@@ -56,18 +64,45 @@ namespace Verse
         public Faction Faction => factionInt;
         public bool IsColonist => Faction != null && Faction.IsPlayer && RaceProps.Humanlike;
         public void SetFaction(Faction newFaction, Pawn recruiter = null) => factionInt = newFaction;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            string name = Name?.ToStringShort;
+            Scribe_Values.Look(ref name, "name");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && name != null) Name = new NameSingle(name);
+            Scribe_Values.Look(ref gender, "gender");
+            Scribe_References.Look(ref factionInt, "faction");
+            bool dead = Dead, downed = Downed;
+            Scribe_Values.Look(ref dead, "dead");
+            Scribe_Values.Look(ref downed, "downed");
+            (Dead, Downed) = (dead, downed);
+            Scribe_Deep.Look(ref relations, "relations", this);
+            Scribe_Collections.Look(ref skills.skills, "skills", LookMode.Deep);
+            Scribe_Collections.Look(ref story.traits.allTraits, "traits", LookMode.Deep);
+            Scribe_Deep.Look(ref needs.mood.thoughts.memories, "memories", this);
+        }
     }
 
-    public class Map
+    public class Map : IExposable
     {
         public MapPawns mapPawns = new MapPawns();
         public MapParent Parent;
         public PlanetTile Tile => Parent?.Tile ?? PlanetTile.Invalid;
+
+        public void ExposeData()
+        {
+            Scribe_References.Look(ref Parent, "parent");
+            Scribe_Collections.Look(ref mapPawns.pawns, "pawns", LookMode.Deep);
+            if (Scribe.mode != LoadSaveMode.PostLoadInit) return;
+            Parent.Map = this;
+            foreach (var pawn in mapPawns.pawns) pawn.Map = this;
+        }
     }
 
     public class MapPawns
     {
-        internal readonly List<Pawn> pawns = new List<Pawn>();
+        internal List<Pawn> pawns = new List<Pawn>();
         public List<Pawn> AllPawns => pawns.ToList();
         public List<Pawn> FreeColonists => pawns.Where(p => p.IsColonist && !p.Dead).ToList();
         public int FreeColonistsSpawnedCount => FreeColonists.Count;
@@ -78,7 +113,7 @@ namespace RimWorld
 {
     using Verse;
 
-    public class Faction : ILoadReferenceable
+    public class Faction : ILoadReferenceable, IExposable
     {
         private static int nextId;
         public int loadID = nextId++;
@@ -95,29 +130,55 @@ namespace RimWorld
             other != null && other != this && (hostileFactions.Contains(other) || other.hostileFactions.Contains(this));
         public string GetUniqueLoadID() => "Faction_" + loadID;
         public override string ToString() => Name;
+
+        public void ExposeData()
+        {
+            Scribe_Values.Look(ref loadID, "loadID");
+            nextId = Math.Max(nextId, loadID + 1);
+            Scribe_Values.Look(ref Name, "name");
+            Scribe_Values.Look(ref isPlayer, "isPlayer");
+            Scribe_Values.Look(ref defeated, "defeated");
+            Scribe_Values.Look(ref Hidden, "hidden");
+            var hostile = hostileFactions.ToList();
+            Scribe_Collections.Look(ref hostile, "hostileFactions", LookMode.Reference);
+            if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs) hostileFactions.UnionWith(hostile);
+        }
     }
 
     public class FactionManager
     {
-        private readonly List<Faction> factions = new List<Faction>();
+        internal List<Faction> factions = new List<Faction>();
         public IEnumerable<Faction> AllFactions => factions;
         public void Add(Faction faction) => factions.Add(faction);
     }
 
-    public class DirectPawnRelation
+    public class DirectPawnRelation : IExposable
     {
         public PawnRelationDef def;
         public Pawn otherPawn;
+        public DirectPawnRelation() { }
         public DirectPawnRelation(PawnRelationDef def, Pawn otherPawn) { this.def = def; this.otherPawn = otherPawn; }
+
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_References.Look(ref otherPawn, "otherPawn");
+        }
     }
 
-    public class Pawn_RelationsTracker
+    public class Pawn_RelationsTracker : IExposable
     {
         private readonly Pawn pawn;
         public List<DirectPawnRelation> DirectRelations = new List<DirectPawnRelation>();
-        private readonly Dictionary<Pawn, int> baseOpinions = new Dictionary<Pawn, int>();
+        private Dictionary<Pawn, int> baseOpinions = new Dictionary<Pawn, int>();
 
         public Pawn_RelationsTracker(Pawn pawn) { this.pawn = pawn; }
+
+        public void ExposeData()
+        {
+            Scribe_Collections.Look(ref DirectRelations, "directRelations", LookMode.Deep);
+            Scribe_Collections.Look(ref baseOpinions, "baseOpinions", LookMode.Reference, LookMode.Value);
+        }
 
         public IEnumerable<Pawn> RelatedPawns => DirectRelations.Select(r => r.otherPawn).Distinct();
 
@@ -151,10 +212,18 @@ namespace RimWorld
                 .OrderByDescending(r => r.def.importance).Select(r => r.def).FirstOrDefault();
     }
 
-    public class SkillRecord
+    public class SkillRecord : IExposable
     {
         public SkillDef def;
         public int Level { get; set; }
+
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            int level = Level;
+            Scribe_Values.Look(ref level, "level");
+            Level = level;
+        }
     }
 
     public class Pawn_SkillTracker
@@ -169,11 +238,18 @@ namespace RimWorld
         }
     }
 
-    public class Trait
+    public class Trait : IExposable
     {
         public TraitDef def;
         public int Degree;
+        public Trait() { }
         public Trait(TraitDef def, int degree = 0, bool forced = false) { this.def = def; Degree = degree; }
+
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_Values.Look(ref Degree, "degree");
+        }
     }
 
     public class TraitSet
@@ -202,19 +278,32 @@ namespace RimWorld
         public ThoughtHandler(Pawn pawn) { memories = new MemoryThoughtHandler(pawn); }
     }
 
-    public class Thought_Memory
+    public class Thought_Memory : IExposable
     {
         public ThoughtDef def;
         public Pawn pawn;
         public Pawn otherPawn;
         public int age;
         public ThoughtStage CurStage => def.stages.FirstOrDefault();
+
+        public virtual void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_References.Look(ref otherPawn, "otherPawn");
+            Scribe_Values.Look(ref age, "age");
+        }
     }
 
     public class Thought_MemorySocial : Thought_Memory
     {
         public float opinionOffset;
         public float OpinionOffset() => opinionOffset;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Values.Look(ref opinionOffset, "opinionOffset");
+        }
     }
 
     public static class ThoughtMaker
@@ -228,11 +317,17 @@ namespace RimWorld
         }
     }
 
-    public class MemoryThoughtHandler
+    public class MemoryThoughtHandler : IExposable
     {
         public Pawn pawn;
-        private readonly List<Thought_Memory> memories = new List<Thought_Memory>();
+        private List<Thought_Memory> memories = new List<Thought_Memory>();
         public MemoryThoughtHandler(Pawn pawn) { this.pawn = pawn; }
+
+        public void ExposeData()
+        {
+            Scribe_Collections.Look(ref memories, "memories", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.PostLoadInit) foreach (var memory in memories) memory.pawn = pawn;
+        }
 
         public List<Thought_Memory> Memories => memories;
 

@@ -23,7 +23,7 @@ namespace Verse
         /// <summary>The node the current ExposeData call writes into or reads from.</summary>
         internal static XElement node;
         private static readonly List<(IExposable obj, XElement node)> loaded = new List<(IExposable, XElement)>();
-        private static Dictionary<string, ILoadReferenceable> referenceables = new Dictionary<string, ILoadReferenceable>();
+        private static readonly Dictionary<string, ILoadReferenceable> referenceables = new Dictionary<string, ILoadReferenceable>();
 
         /// <summary>Writes what <paramref name="body"/> looks at into a new XML file.</summary>
         public static void SaveFile(string path, string rootName, Action body)
@@ -40,13 +40,13 @@ namespace Verse
         /// <summary>
         /// Reads a file: <paramref name="body"/> runs in LoadingVars at the root, then every object
         /// loaded deeply is exposed again in ResolvingCrossRefs and PostLoadInit, references
-        /// resolving against <paramref name="targets"/>.
+        /// resolving against the objects the file itself loaded deeply.
         /// </summary>
-        public static void LoadFile(string path, Action body, IEnumerable<ILoadReferenceable> targets = null)
+        public static void LoadFile(string path, Action body)
         {
             var root = XElement.Load(path);
             loaded.Clear();
-            referenceables = (targets ?? Enumerable.Empty<ILoadReferenceable>()).ToDictionary(t => t.GetUniqueLoadID());
+            referenceables.Clear();
             try
             {
                 mode = LoadSaveMode.LoadingVars;
@@ -133,10 +133,16 @@ namespace Verse
                 var type = className == null ? typeof(T) : GenTypes.GetTypeInAnyAssembly(className) ?? typeof(T);
                 var obj = (T)(ctorArgs == null || ctorArgs.Length == 0 ? Activator.CreateInstance(type, true) : Activator.CreateInstance(type, ctorArgs));
                 ExposeIn((IExposable)obj, element);
+                if (obj is ILoadReferenceable referenceable) referenceables[referenceable.GetUniqueLoadID()] = referenceable;
                 return obj;
             }
+            if (lookMode == LookMode.Reference) return (T)Resolve(element.Value);
             return (T)FromText(element.Value, typeof(T));
         }
+
+        /// <summary>The pass in which a collection is read: references only once every object is loaded.</summary>
+        internal static bool ReadsNow(params LookMode[] lookModes) =>
+            mode == (lookModes.Contains(LookMode.Reference) ? LoadSaveMode.ResolvingCrossRefs : LoadSaveMode.LoadingVars);
 
         internal static LookMode Guess(Type type, LookMode lookMode) =>
             lookMode != LookMode.Undefined ? lookMode : typeof(IExposable).IsAssignableFrom(type) ? LookMode.Deep : LookMode.Value;
@@ -169,6 +175,18 @@ namespace Verse
         }
     }
 
+    /// <summary>Defs are saved by defName and found again in the DefDatabase.</summary>
+    public static class Scribe_Defs
+    {
+        public static void Look<T>(ref T value, string label) where T : Def
+        {
+            if (Scribe.mode == LoadSaveMode.Saving)
+                Scribe.node.Add(Scribe.SaveItem(label, value?.defName, LookMode.Value));
+            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+                value = DefDatabase<T>.GetNamedSilentFail(Scribe.LoadItem<string>(Scribe.Child(label), LookMode.Value));
+        }
+    }
+
     public static class Scribe_References
     {
         public static void Look<T>(ref T refee, string label, bool saveDestroyedThings = false) where T : ILoadReferenceable
@@ -192,7 +210,7 @@ namespace Verse
                 else foreach (var item in list) element.Add(Scribe.SaveItem("li", item, lookMode));
                 Scribe.node.Add(element);
             }
-            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            else if (Scribe.ReadsNow(lookMode))
             {
                 var element = Scribe.Child(label);
                 list = element == null || (string)element.Attribute("IsNull") == "True"
@@ -222,7 +240,7 @@ namespace Verse
                 }
                 Scribe.node.Add(element);
             }
-            else if (Scribe.mode == LoadSaveMode.LoadingVars)
+            else if (Scribe.ReadsNow(keyLookMode, valueLookMode))
             {
                 var element = Scribe.Child(label);
                 if (element == null || (string)element.Attribute("IsNull") == "True") { dict = null; return; }

@@ -1,5 +1,6 @@
 // Stand-in for the game's world map (RimWorld.Planet): integer tiles, world objects, sites with
-// parts and a timeout, caravans, tile finding, site making and the camera jump.
+// parts and a timeout, caravans, tile finding, site making and the camera jump. World objects are
+// saved with the game through Scribe.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +27,7 @@ namespace RimWorld.Planet
     public class WorldObjectComp
     {
         public WorldObject parent;
+        public virtual void PostExposeData() { }
     }
 
     public class TimeoutComp : WorldObjectComp
@@ -35,9 +37,10 @@ namespace RimWorld.Planet
         public bool Passed => Active && Find.TickManager.TicksGame >= timeoutEndTick;
         public int TicksLeft => Active ? Math.Max(0, timeoutEndTick - Find.TickManager.TicksGame) : 0;
         public void StartTimeout(int ticks) => timeoutEndTick = Find.TickManager.TicksGame + ticks;
+        public override void PostExposeData() => Scribe_Values.Look(ref timeoutEndTick, "timeoutEndTick", -1);
     }
 
-    public class WorldObject : ILoadReferenceable
+    public class WorldObject : ILoadReferenceable, IExposable
     {
         private static int nextId;
         public int ID = nextId++;
@@ -51,6 +54,18 @@ namespace RimWorld.Planet
         public void SetFaction(Faction faction) => factionInt = faction;
         public T GetComponent<T>() where T : WorldObjectComp => comps.OfType<T>().FirstOrDefault();
         public string GetUniqueLoadID() => "WorldObject_" + ID;
+
+        public virtual void ExposeData()
+        {
+            Scribe_Values.Look(ref ID, "id");
+            nextId = Math.Max(nextId, ID + 1);
+            int tile = Tile;
+            Scribe_Values.Look(ref tile, "tile");
+            Tile = tile;
+            Scribe_References.Look(ref factionInt, "faction");
+            Scribe_Values.Look(ref Label, "label");
+            foreach (var comp in comps) comp.PostExposeData();
+        }
     }
 
     public class MapParent : WorldObject
@@ -60,17 +75,30 @@ namespace RimWorld.Planet
         public bool HasMap => Map != null;
     }
 
-    public class SitePart
+    public class SitePart : IExposable
     {
         public SitePartDef def;
         public Site site;
         public float threatPoints;
+
+        public void ExposeData()
+        {
+            Scribe_Defs.Look(ref def, "def");
+            Scribe_Values.Look(ref threatPoints, "threatPoints");
+        }
     }
 
     public class Site : MapParent
     {
         public List<SitePart> parts = new List<SitePart>();
         public Site() { comps.Add(new TimeoutComp { parent = this }); }
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Collections.Look(ref parts, "parts", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.PostLoadInit) foreach (var part in parts) part.site = this;
+        }
     }
 
     public class Settlement : MapParent { }
@@ -79,11 +107,17 @@ namespace RimWorld.Planet
     {
         public List<Pawn> pawns = new List<Pawn>();
         public List<Pawn> PawnsListForReading => pawns;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Collections.Look(ref pawns, "pawns", LookMode.Deep);
+        }
     }
 
     public class WorldObjectsHolder
     {
-        private readonly List<WorldObject> objects = new List<WorldObject>();
+        internal List<WorldObject> objects = new List<WorldObject>();
         public List<WorldObject> AllWorldObjects => objects;
         public List<Caravan> Caravans => objects.OfType<Caravan>().ToList();
 
