@@ -91,9 +91,7 @@ namespace Verse
         /// <summary>A new game: the player's faction, a hostile and a friendly one, a home map; components get StartedNewGame.</summary>
         public static Game NewGame(int homeTile = 5000)
         {
-            var game = new Game();
-            Current.Game = game;
-            Find.WindowStack.Windows.Clear(); // the play screen opens with no windows
+            var game = StartPlay();
             var player = new Faction { Name = "殖民地", isPlayer = true };
             var pirates = new Faction { Name = "海盗团" };
             pirates.hostileFactions.Add(player);
@@ -189,14 +187,20 @@ namespace Verse
         /// through their (Game) constructor, references resolved against the objects the file holds,
         /// the world objects spawned, then LoadedGame.
         /// </summary>
-        public static Game LoadGame(string path)
+        public static void LoadGame(string path)
         {
-            var game = new Game();
-            Current.Game = game;
-            Find.WindowStack.Windows.Clear(); // the play screen opens with no windows
+            var game = StartPlay();
             Scribe.LoadFile(path, ExposeGame);
             foreach (var worldObject in game.World.worldObjects.objects) worldObject.Spawned = true;
             foreach (var component in game.components) component.LoadedGame();
+        }
+
+        /// <summary>An empty game made current, on a play screen that opens with no windows.</summary>
+        private static Game StartPlay()
+        {
+            var game = new Game();
+            Current.Game = game;
+            Find.WindowStack.Windows.Clear();
             return game;
         }
 
