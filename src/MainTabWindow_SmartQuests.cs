@@ -52,6 +52,10 @@ namespace SmartQuestGenerator
             Text.Font = GameFont.Medium;
             Widgets.Label(new Rect(inRect.x, inRect.y, inRect.width, 35f), "支线任务");
             Text.Font = GameFont.Small;
+            if (Widgets.ButtonText(new Rect(inRect.xMax - 150f, inRect.y, 150f, 30f), "SmartQuestGenerator.QuestBoard.Title".Translate()))
+            {
+                Find.WindowStack.Add(new Dialog_QuestBoard());
+            }
 
             // 获取任务列表
             var allQuests = QuestManager.Instance?.ActiveQuests ?? new List<ActiveQuest>();

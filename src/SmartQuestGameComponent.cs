@@ -31,6 +31,7 @@ namespace SmartQuestGenerator
         {
             base.StartedNewGame();
             InitializeSystems();
+            RimTalkSecretInjection.Initialize();
         }
 
         public override void LoadedGame()

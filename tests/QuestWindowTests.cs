@@ -22,7 +22,7 @@ namespace SmartQuestGenerator.Tests
             Mouse.Position = new Vector2(100f, 170f); // over the ended row's description
             UIInput.Frame();
             Mouse.Position = new Vector2(-1f, -1f);
-            Assert.Equal(new[] { "支线任务",
+            Assert.Equal(new[] { "支线任务", "任务公告板",
                 "进行中的任务", "●", "阿明 - 攻打指定地点 (攻打指定地点)", attack.QuestDescription, "1/5 任务完成", "5.0天", "必须: 阿明、小雪", "显示位置", "放弃",
                 "已结束的任务", "✓", "阿明 - 搜集资源 (搜集资源)", gather.QuestDescription, "任务: " + ended.Task, "结果: " + ended.Result,
                 gather.QuestDescription + "\n\n【结果】\n" + ended.Result }, UIInput.Drawn);
@@ -38,19 +38,16 @@ namespace SmartQuestGenerator.Tests
             Assert.Contains(Find.LetterStack.LettersListForReading, l => l.label == "任务失败: 阿明 - 攻打指定地点" && l.text == "任务已放弃");
         }
 
-        // J10: the quest board shows its translated title and the running quests or its empty text, and closes on its button.
+        // J10: the main tab's button opens the quest board, which shows its translated title and the running quests or its empty text, and closes on its button.
         [Fact]
-        public void QuestBoardShowsRunningQuestsOrItsEmptyTextAndClosesOnItsButton()
+        public void QuestBoardOpensFromTheMainTabShowsRunningQuestsOrItsEmptyTextAndClosesOnItsButton()
         {
             TestHost.NewGame();
-            Find.WindowStack.Add(new Dialog_QuestBoard());
-            UIInput.Frame();
+            OpenQuestBoard();
             Assert.Equal(new[] { "任务公告板", "暂无任务", "关闭" }, UIInput.Drawn);
 
             var (_, _, quest) = TestHost.NewChain();
-            var board = new Dialog_QuestBoard();
-            Find.WindowStack.Add(board);
-            UIInput.Frame();
+            OpenQuestBoard();
             Assert.Equal(new[] { "任务公告板", "阿明 - 搜集资源", "搜集资源", "5.0天", quest.QuestDescription.Substring(0, 77) + "...", "显示位置", "关闭" }, UIInput.Drawn);
             UIInput.Click("显示位置");
             UIInput.Frame();
@@ -58,6 +55,17 @@ namespace SmartQuestGenerator.Tests
             UIInput.Click("关闭");
             UIInput.Frame();
             Assert.Null(Find.WindowStack.WindowOfType<Dialog_QuestBoard>());
+        }
+
+        /// <summary>Clicks the board's button in the main tab, then closes the tab so that only the board draws.</summary>
+        private static void OpenQuestBoard()
+        {
+            var tab = DefDatabase<MainButtonDef>.GetNamed("SmartQuests");
+            MainTabsRoot.ToggleTab(tab);
+            UIInput.Click("任务公告板");
+            UIInput.Frame();
+            MainTabsRoot.ToggleTab(tab);
+            UIInput.Frame();
         }
     }
 }

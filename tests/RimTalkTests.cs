@@ -1,4 +1,6 @@
 using System.Linq;
+using System.Reflection;
+using RimTalk.API;
 using RimTalk.Service;
 using Verse;
 using Xunit;
@@ -26,13 +28,15 @@ namespace SmartQuestGenerator.Tests
                 PromptContextBuilder.BuildPawnContext(partner, "医生"));
         }
 
-        // J14: once a loaded game has set up the injection, a secret unlocked by a completed quest waits once for the chat.
+        // J14: a new game sets up the injection, and a secret unlocked by a completed quest waits once for the chat.
         [Fact]
-        public void ASecretUnlockedAfterALoadIsAnnouncedAndHandedToTheChatOnce()
+        public void ASecretUnlockedInANewGameIsAnnouncedAndHandedToTheChatOnce()
         {
-            TestHost.NewChain();
-            var (colonist, partner) = TestHost.SaveAndLoad();
-            Host.EnterSite(QuestManager.Instance.ActiveQuests[0].QuestSite, new[] { colonist, partner });
+            // As in a freshly started game, nothing has set up the injection yet.
+            typeof(RimTalkSecretInjection).GetField("_initialized", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, false);
+            typeof(SecretEvents).GetField("OnSecretReadyForChat", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            var (colonist, partner, gather) = TestHost.NewChain();
+            Host.EnterSite(gather.QuestSite, new[] { colonist, partner });
             int before = Messages.Snapshot().Count;
             Host.Tick(60);
             var secret = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist).SideQuests[0].Secret;
