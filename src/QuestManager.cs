@@ -86,8 +86,8 @@ namespace SmartQuestGenerator
                 if (quest.IsCompleted || quest.IsFailed)
                     continue;
 
-                // Both checks return early when the quest has no site or the site is no longer
-                // spawned in the world.
+                // Both checks return early when the quest has no site; the completion check also
+                // when the site is no longer spawned in the world.
                 CheckQuestTimeout(quest);
                 CheckQuestCompletion(quest);
             }
@@ -95,11 +95,12 @@ namespace SmartQuestGenerator
 
         /// <summary>
         /// Fails the quest once the site's TimeoutComp reports an active timer that has passed. A
-        /// site without that component never times out here.
+        /// site without that component never times out here. The game removes a map-less site once
+        /// its timer has passed, so a site that is no longer spawned is checked as well.
         /// </summary>
         private void CheckQuestTimeout(ActiveQuest quest)
         {
-            if (quest.QuestSite == null || !quest.QuestSite.Spawned)
+            if (quest.QuestSite == null)
                 return;
 
             TimeoutComp timeout = quest.QuestSite.GetComponent<TimeoutComp>();

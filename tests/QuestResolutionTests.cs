@@ -105,10 +105,11 @@ namespace SmartQuestGenerator.Tests
             var timeout = quest.QuestSite.GetComponent<TimeoutComp>();
             Host.Tick(timeout.TicksLeft - 1);
             Assert.False(quest.IsFailed);
-            Host.Tick(60);
+            Host.Tick(1); // the game removes the map-less site once its timeout has passed
+            Assert.False(quest.QuestSite.Spawned);
+            Host.Tick(59);
             Assert.True(quest.IsFailed);
             Assert.Equal(("任务失败: 阿明 - 搜集资源", "任务超时"), (LastLetter("任务失败").label, LastLetter("任务失败").text));
-            Assert.False(quest.QuestSite.Spawned);
             var data = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist);
             Assert.True(data.SideQuests[0].IsFailed);
             Assert.Equal((0, 80), (data.CompletedCount, colonist.relations.OpinionOf(partner)));

@@ -138,12 +138,17 @@ namespace Verse
             foreach (var caravan in Find.WorldObjects.Caravans) caravan.pawns.Remove(pawn);
         }
 
-        /// <summary>Advances the game: each tick raises TicksGame and calls every component's GameComponentTick.</summary>
+        /// <summary>
+        /// Advances the game: each tick raises TicksGame, removes the map-less sites whose timeout
+        /// has passed, and calls every component's GameComponentTick.
+        /// </summary>
         public static void Tick(int ticks = 1)
         {
             for (int i = 0; i < ticks; i++)
             {
                 Current.Game.tickManager.TicksGame++;
+                foreach (var site in Find.WorldObjects.AllWorldObjects.OfType<Site>().Where(s => !s.HasMap && s.GetComponent<TimeoutComp>().Passed).ToList())
+                    Find.WorldObjects.Remove(site);
                 foreach (var component in Current.Game.components.ToList()) component.GameComponentTick();
             }
         }
