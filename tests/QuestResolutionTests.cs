@@ -51,10 +51,11 @@ namespace SmartQuestGenerator.Tests
         public void QuestsStayOpenWithARejectNamingWhoIsMissingFromTheCaravanOrTheSiteMap()
         {
             var (colonist, partner, gather) = TestHost.NewChain();
-            var caravan = Host.FormCaravan(gather.QuestSite.Tile, colonist);
+            Host.FormCaravan(gather.QuestSite.Tile, colonist);
             Host.Tick(60);
             Assert.Equal("任务'阿明 - 搜集资源'无法进行：需要小雪参与任务", Messages.Snapshot().Last());
             Host.Spawn(colonist, Find.AnyPlayerHomeMap);
+            var caravan = Host.FormCaravan(gather.QuestSite.Tile, Host.MakeColonist("老李"));
             Host.Tick(60);
             Assert.Equal("任务'阿明 - 搜集资源'无法进行：需要阿明和小雪参与任务", Messages.Snapshot().Last());
             Find.WorldObjects.Remove(caravan);

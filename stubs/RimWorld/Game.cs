@@ -135,7 +135,12 @@ namespace Verse
         {
             pawn.Map?.mapPawns.pawns.Remove(pawn);
             pawn.Map = null;
-            foreach (var caravan in Find.WorldObjects.Caravans) caravan.pawns.Remove(pawn);
+            // A caravan left with no pawns is removed from the world, as the game does.
+            foreach (var caravan in Find.WorldObjects.Caravans)
+            {
+                caravan.pawns.Remove(pawn);
+                if (caravan.pawns.Count == 0) Find.WorldObjects.Remove(caravan);
+            }
         }
 
         /// <summary>
