@@ -14,6 +14,7 @@ namespace SmartQuestGenerator.Tests
         [Fact]
         public void LoadingTheModReachesSettingsPatchesTheEditorRegistersWithRimTalkAndLoadsItsData()
         {
+            DefDatabase<ThoughtDef>.Clear(); // as after a restart, before any memory has built a def at run time
             TestHost.LoadMod();
 
             var settings = SmartQuestGeneratorSettings.Get();
@@ -31,6 +32,12 @@ namespace SmartQuestGenerator.Tests
             var left = DefDatabase<ThoughtDef>.GetNamed("SmartQuest_ColonistLeft");
             Assert.True(left.IsSocial);
             Assert.True(left.stages.Single().baseOpinionOffset < 0f);
+            foreach (var (name, mood) in new[] { ("SmartQuest_EndingReward_Positive", 2f), ("SmartQuest_EndingReward_Negative", -2f) })
+            {
+                var reward = DefDatabase<ThoughtDef>.GetNamed(name);
+                Assert.Equal((typeof(Thought_MemorySocial), 10, 10), (reward.thoughtClass, reward.stackLimit, reward.stackLimitForSameOtherPawn));
+                Assert.Equal((mood, 0f), (reward.stages.Single().baseMoodEffect, reward.stages.Single().baseOpinionOffset));
+            }
             Assert.Contains(DefDatabase<MainButtonDef>.AllDefsListForReading, d => d.tabWindowClass == typeof(MainTabWindow_SmartQuests));
             Assert.Equal("任务公告板", "SmartQuestGenerator.QuestBoard.Title".Translate().ToString());
             Assert.Equal("暂无任务", "SmartQuestGenerator.QuestBoard.NoQuests".Translate().ToString());

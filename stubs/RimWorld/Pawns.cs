@@ -326,7 +326,10 @@ namespace RimWorld
         public void ExposeData()
         {
             Scribe_Collections.Look(ref memories, "memories", LookMode.Deep);
-            if (Scribe.mode == LoadSaveMode.PostLoadInit) foreach (var memory in memories) memory.pawn = pawn;
+            if (Scribe.mode != LoadSaveMode.PostLoadInit) return;
+            // A memory whose def could not be found is dropped, as the game does.
+            memories.RemoveAll(m => m.def == null);
+            foreach (var memory in memories) memory.pawn = pawn;
         }
 
         public List<Thought_Memory> Memories => memories;

@@ -183,7 +183,11 @@ namespace Verse
             if (Scribe.mode == LoadSaveMode.Saving)
                 Scribe.node.Add(Scribe.SaveItem(label, value?.defName, LookMode.Value));
             else if (Scribe.mode == LoadSaveMode.LoadingVars)
-                value = DefDatabase<T>.GetNamedSilentFail(Scribe.LoadItem<string>(Scribe.Child(label), LookMode.Value));
+            {
+                var defName = Scribe.LoadItem<string>(Scribe.Child(label), LookMode.Value);
+                value = DefDatabase<T>.GetNamedSilentFail(defName);
+                if (value == null && defName != null) Log.Error($"Could not load reference to {typeof(T).Name} named {defName}");
+            }
         }
     }
 
