@@ -721,13 +721,15 @@ namespace SmartQuestGenerator
             // An empty message is replaced by a default body inside SendQuestCompleteLetter.
             SendQuestCompleteLetter(quest, true);
 
+            // Looked up before the outcome is applied: a colonist who leaves is no longer found.
+            Pawn colonist = FindColonistByName(quest.ColonistName);
             var sqSys = SmartQuestGenerator.GetSideQuestSystem();
             if (sqSys != null)
             {
                 sqSys.OnQuestCompleted(quest);
             }
 
-            QuestEvents.Raise(FindColonistByName(quest.ColonistName), quest, QuestEventType.TaskCompleted, quest.CompletionMessage);
+            QuestEvents.Raise(colonist, quest, QuestEventType.TaskCompleted, quest.CompletionMessage);
 
             CleanupQuestSite(quest);
         }
@@ -763,13 +765,14 @@ namespace SmartQuestGenerator
             string finalReason = quest.IsEndingTask ? quest.CompletionMessage : reason;
             SendQuestCompleteLetter(quest, false, finalReason);
 
+            // Looked up before the outcome is applied: a colonist who leaves is no longer found.
+            Pawn colonist = FindColonistByName(quest.ColonistName);
             var sqSys = SmartQuestGenerator.GetSideQuestSystem();
             if (sqSys != null)
             {
                 sqSys.OnQuestFailed(quest);
             }
 
-            Pawn colonist = FindColonistByName(quest.ColonistName);
             // The reason is appended in parentheses only when it is non-empty.
             string message = string.IsNullOrEmpty(reason)
                 ? "任务失败: " + quest.QuestName
@@ -836,6 +839,8 @@ namespace SmartQuestGenerator
         public void AbandonQuest(ActiveQuest quest)
         {
             quest.IsFailed = true;
+            // Looked up before the outcome is applied: a colonist who leaves is no longer found.
+            Pawn colonist = FindColonistByName(quest.ColonistName);
 
             if (quest.IsEndingTask)
             {
@@ -864,7 +869,7 @@ namespace SmartQuestGenerator
                 sqSys.OnQuestFailed(quest);
             }
 
-            QuestEvents.Raise(FindColonistByName(quest.ColonistName), quest, QuestEventType.TaskFailed, "任务已放弃");
+            QuestEvents.Raise(colonist, quest, QuestEventType.TaskFailed, "任务已放弃");
 
             CleanupQuestSite(quest);
 

@@ -99,6 +99,17 @@ namespace SmartQuestGenerator.Tests
             return left;
         }
 
+        /// <summary>Ends the quest as given and returns the colonist that the quest event it raises carries.</summary>
+        private static Pawn EventColonist(Action end)
+        {
+            Pawn heard = null;
+            QuestEventHandler handler = e => heard = e.Colonist;
+            QuestEvents.RegisterHandler(handler);
+            try { end(); }
+            finally { QuestEvents.UnregisterHandler(handler); }
+            return heard;
+        }
+
         [Fact]
         public void EndingsPickTheHighOrLowOutcomeByCompletionsAndLockedFateKeepsTheColonist()
         {
@@ -112,9 +123,9 @@ namespace SmartQuestGenerator.Tests
             Assert.Equal(7, colonist.story.traits.allTraits.Count);
             Assert.Equal(80, partner.relations.OpinionOf(colonist));
 
-            // Low (3 of 5) and leaving: a non-hostile faction, the partner's memory, no traits.
+            // Low (3 of 5) and leaving: a non-hostile faction, the partner's memory, no traits; the event still carries the colonist.
             (colonist, partner, ending) = PlayToEnding(3);
-            Manager.CompleteQuest(ending);
+            Assert.Same(colonist, EventColonist(() => Manager.CompleteQuest(ending)));
             Assert.True(Left(colonist, partner));
             Assert.Equal("阿明已离开殖民地，加入了外来者联盟", Messages.Snapshot().Last());
             Assert.Equal(50 + 30 - 20, partner.relations.OpinionOf(colonist));
@@ -122,7 +133,7 @@ namespace SmartQuestGenerator.Tests
 
             // A failed ending takes the low outcome even after five completions, without the +30.
             (colonist, partner, ending) = PlayToEnding(5);
-            Manager.FailQuest(ending, "任务超时");
+            Assert.Same(colonist, EventColonist(() => Manager.FailQuest(ending, "任务超时")));
             Assert.Equal(ending.CompletionMessage, Find.LetterStack.LettersListForReading.Last().text);
             Assert.True(Left(colonist, partner));
             Assert.Equal(50 - 20, partner.relations.OpinionOf(colonist));
@@ -138,7 +149,7 @@ namespace SmartQuestGenerator.Tests
         public void AbandoningTheEndingAppliesTheLowOutcomesDepartureUnlessFateIsLocked()
         {
             var (colonist, partner, ending) = PlayToEnding(5);
-            Manager.AbandonQuest(ending);
+            Assert.Same(colonist, EventColonist(() => Manager.AbandonQuest(ending)));
             Assert.True(Left(colonist, partner));
             Assert.Equal(ending.CompletionMessage, Find.LetterStack.LettersListForReading.Last().text);
             Assert.DoesNotContain(ending, Manager.ActiveQuests);
