@@ -75,10 +75,10 @@ namespace SmartQuestGenerator
             float height = 0f;
             foreach (var secret in secrets)
             {
-                // The content height is the sum of each entry's wrapped text height plus 20; it is
-                // computed before the scroll view opens because BeginScrollView needs the full
-                // view size.
-                height += Text.CalcHeight(secret, rect.width - 30f) + 20f;
+                // The content height is the sum of each entry's wrapped text height plus 20, at the
+                // text width the entries use below; it is computed before the scroll view opens
+                // because BeginScrollView needs the full view size.
+                height += Text.CalcHeight(secret, rect.width - 40f) + 20f;
             }
 
             Rect viewRect = new Rect(0, 0, rect.width - 20f, height);

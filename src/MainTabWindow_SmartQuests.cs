@@ -39,8 +39,8 @@ namespace SmartQuestGenerator
         /// </summary>
         private Vector2 descScrollPosition = Vector2.zero;
         /// <summary>
-        /// Only hovering an ended row sets this. It is shown under a 【结果】 heading in the panel and
-        /// is cleared together with the description.
+        /// Only hovering an ended row gives this a value; hovering a running row clears it. It is
+        /// shown under a 【结果】 heading in the panel and is cleared together with the description.
         /// </summary>
         private string hoveredQuestResult = null; // 缓存悬停的任务结果
 
@@ -146,14 +146,14 @@ namespace SmartQuestGenerator
         /// </summary>
         private float CalculateQuestRowHeight(ActiveQuest quest, bool showActions, float contentWidth)
         {
-            // Running rows are given a fixed 75 here whatever their content. Ended rows are sized
-            // from their task and result text.
+            // Running rows are given a fixed 70 here whatever their content, as DrawQuestRow draws
+            // them. Ended rows are sized from their task and result text.
             if (showActions)
             {
-                return 75f; // 进行中的任务有按钮，高度固定
+                return 70f; // 进行中的任务有按钮，高度固定
             }
 
-            float baseHeight = 30f; // 标题 + 间距
+            float baseHeight = 70f; // 标题 + 描述预览 + 间距
             float taskHeight = 0f;
             float resultHeight = 0f;
 
@@ -178,9 +178,9 @@ namespace SmartQuestGenerator
                             {
                                 taskHeight = Text.CalcHeight("任务: " + sideQuest.Task, textWidth);
                             }
-                            // A failed quest is measured with the fixed failure text, not with its
-                            // stored result.
-                            if (quest.IsFailed)
+                            // A failed quest with a stored result is measured with the fixed
+                            // failure text that DrawQuestRow shows in its place.
+                            if (quest.IsFailed && !string.IsNullOrEmpty(sideQuest.Result))
                             {
                                 resultHeight = Text.CalcHeight("任务失败", textWidth);
                             }
@@ -204,8 +204,8 @@ namespace SmartQuestGenerator
                 }
             }
 
-            // Example: task text 40 high and result 20 high give 30 + 40 + 20 + 10 = 100, then
-            // max(90, 100) + 5 = 105. A row where no text is found gets 90 + 5 = 95.
+            // Example: task text 40 high and result 20 high give 70 + 40 + 20 + 10 = 140, then
+            // max(90, 140) + 5 = 145. A row where no text is found gets 90 + 5 = 95.
             float totalHeight = baseHeight + taskHeight + resultHeight + 10f;
             return Mathf.Max(90f, totalHeight) + 5f;
         }
@@ -316,13 +316,13 @@ namespace SmartQuestGenerator
             else
             {
                 // 已结束的任务：高度应与 CalculateQuestRowHeight 保持一致
-                float baseHeight = 30f; // 标题 + 间距
+                float baseHeight = 70f; // 标题 + 描述预览 + 间距
                 float taskHeight = 0f;
                 float resultHeight = 0f;
 
-                // Ended rows repeat the lookup chain of CalculateQuestRowHeight. Here the result
-                // line is measured with a 结果 or 失败 prefix chosen by IsCompleted, and only when the
-                // stored Result is non-empty.
+                // Ended rows repeat the lookup chain of CalculateQuestRowHeight. The result line is
+                // measured as it is drawn, 任务失败 for a failed quest and the 结果 text otherwise,
+                // and only when the stored Result is non-empty.
                 var sideQuestSystem = SmartQuestGenerator.GetSideQuestSystem();
                 if (sideQuestSystem != null && !string.IsNullOrEmpty(quest.ColonistName))
                 {
@@ -344,7 +344,7 @@ namespace SmartQuestGenerator
                                 // 如果有结果（无论完成还是失败），计算高度
                                 if (!string.IsNullOrEmpty(sideQuest.Result))
                                 {
-                                    resultHeight = Text.CalcHeight((quest.IsCompleted ? "结果: " : "失败: ") + sideQuest.Result, textWidth);
+                                    resultHeight = Text.CalcHeight(quest.IsFailed ? "任务失败" : "结果: " + sideQuest.Result, textWidth);
                                 }
                             }
                             else if (quest.IsEndingTask)
@@ -416,9 +416,10 @@ namespace SmartQuestGenerator
                 // 悬停检测
                 if (Mouse.IsOver(descRect))
                 {
-                    // For running rows this is the only place the hover state is set, and only the
-                    // description is stored.
+                    // For running rows this is the only place the hover state is set. Only the
+                    // description is stored, and a result left by an ended row is dropped.
                     hoveredQuestDescription = quest.QuestDescription;
+                    hoveredQuestResult = null;
                 }
             }
 
@@ -598,9 +599,10 @@ namespace SmartQuestGenerator
                 if (!string.IsNullOrEmpty(taskDescription) || !string.IsNullOrEmpty(resultText))
                 {
                     Text.Font = GameFont.Tiny;
-                    float lineHeight = 28f; // 增加行高，防止重叠
-                    // Lines start 28 below the row top. Each one is sized by CalcHeight at the row
-                    // width minus 40, so long text wraps and pushes the next line down.
+                    float lineHeight = 68f; // 描述预览之下，防止重叠
+                    // Lines start 68 below the row top, under the description preview. Each one is
+                    // sized by CalcHeight at the row width minus 40, so long text wraps and pushes
+                    // the next line down.
                     float yPos = rowRect.y + lineHeight;
                     float maxWidth = rowRect.width - 40f;
 

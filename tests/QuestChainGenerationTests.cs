@@ -171,6 +171,12 @@ namespace SmartQuestGenerator.Tests
             var secret = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist).SideQuests[0].Secret;
             Assert.Contains("阿明的秘密", UIInput.Drawn);
             Assert.Contains(secret, UIInput.Drawn);
+            // Secrets long enough to wrap, 48 characters each: every one can be scrolled to.
+            var sideQuests = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist).SideQuests;
+            foreach (var sideQuest in sideQuests)
+                (sideQuest.IsCompleted, sideQuest.Secret) = (true, sideQuest.Secret.PadRight(48, '。'));
+            UIInput.Frame();
+            Assert.All(sideQuests, q => Assert.Contains(q.Secret, UIInput.Drawn));
             UIInput.Click("关闭");
             UIInput.Frame();
             Assert.Null(Find.WindowStack.WindowOfType<Dialog_Secrets>());

@@ -38,6 +38,24 @@ namespace SmartQuestGenerator.Tests
             Assert.Contains(Find.LetterStack.LettersListForReading, l => l.label == "任务失败: 阿明 - 攻打指定地点" && l.text == "任务已放弃");
         }
 
+        // J9: ended rows, a failed one with a long stored result first, draw their text below the description and within the scroll range.
+        [Fact]
+        public void EndedRowsDrawTheirTextBelowTheDescriptionAndWithinTheScrollRange()
+        {
+            var (colonist, _, first) = TestHost.NewChain();
+            var sideQuests = SmartQuestGenerator.GetSideQuestSystem().GetSideQuestData(colonist).SideQuests;
+            sideQuests[0].Result = string.Concat(Enumerable.Repeat(sideQuests[0].Result, 10));
+            QuestManager.Instance.FailQuest(first, "任务超时");
+            var second = QuestManager.Instance.ActiveQuests[1];
+            QuestManager.Instance.CompleteQuest(second);
+
+            MainTabsRoot.ToggleTab(DefDatabase<MainButtonDef>.GetNamed("SmartQuests"));
+            UIInput.Frame();
+            Assert.Equal(new[] { "任务: " + sideQuests[1].Task, "结果: " + sideQuests[1].Result }, UIInput.Drawn.Skip(UIInput.Drawn.Count - 2));
+            var description = UIInput.DrawnRects[UIInput.Drawn.IndexOf(first.QuestDescription)];
+            Assert.True(UIInput.DrawnRects[UIInput.Drawn.IndexOf("任务: " + sideQuests[0].Task)].y >= description.yMax);
+        }
+
         // J10: the main tab's button opens the quest board, which shows its translated title and the running quests or its empty text, and closes on its button.
         [Fact]
         public void QuestBoardOpensFromTheMainTabShowsRunningQuestsOrItsEmptyTextAndClosesOnItsButton()

@@ -13,6 +13,8 @@ namespace Verse
     {
         /// <summary>Text of every label, button and checkbox drawn on-screen since the last Frame().</summary>
         public static readonly List<string> Drawn = new List<string>();
+        /// <summary>Rect of each entry in Drawn, in the coordinates it was drawn in.</summary>
+        public static readonly List<Rect> DrawnRects = new List<Rect>();
         public static readonly List<string> Tips = new List<string>();
         private static readonly List<string> clicks = new List<string>();
         private static readonly List<(string label, string text)> typing = new List<(string, string)>();
@@ -28,14 +30,16 @@ namespace Verse
         public static void Frame()
         {
             Drawn.Clear();
+            DrawnRects.Clear();
             Tips.Clear();
             Find.WindowStack.DrawFrame();
         }
 
-        internal static void Record(string text)
+        internal static void Record(string text, Rect rect)
         {
-            if (GUI.Offscreen) return;
+            if (GUI.Offscreen || Widgets.BeyondScrollView(rect)) return;
             Drawn.Add(text);
+            DrawnRects.Add(rect);
             lastLabel = text;
         }
 
@@ -147,11 +151,16 @@ namespace Verse
 
     public static class Widgets
     {
-        public static void Label(Rect rect, string label) => UIInput.Record(label);
+        private static readonly Stack<Rect> scrollViews = new Stack<Rect>();
+
+        /// <summary>True for a rect reaching below the open scroll view's content: no scrolling brings it into view.</summary>
+        internal static bool BeyondScrollView(Rect rect) => scrollViews.Count > 0 && rect.yMax > scrollViews.Peek().yMax + 0.01f;
+
+        public static void Label(Rect rect, string label) => UIInput.Record(label, rect);
 
         public static bool ButtonText(Rect rect, string label, bool drawBackground = true, bool doMouseoverSound = true, bool active = true)
         {
-            UIInput.Record(label);
+            UIInput.Record(label, rect);
             return UIInput.TakeClick(label) && active;
         }
 
@@ -161,14 +170,21 @@ namespace Verse
 
         public static void CheckboxLabeled(Rect rect, string label, ref bool checkOn, bool disabled = false)
         {
-            UIInput.Record(label);
+            UIInput.Record(label, rect);
             if (UIInput.TakeClick(label) && !disabled) checkOn = !checkOn;
         }
 
-        public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect, bool showScrollbars = true) =>
+        public static void BeginScrollView(Rect outRect, ref Vector2 scrollPosition, Rect viewRect, bool showScrollbars = true)
+        {
             GUI.BeginGroup(outRect);
+            scrollViews.Push(viewRect);
+        }
 
-        public static void EndScrollView() => GUI.EndGroup();
+        public static void EndScrollView()
+        {
+            scrollViews.Pop();
+            GUI.EndGroup();
+        }
 
         public static void DrawBox(Rect rect, int thickness = 1) { }
         public static void DrawBoxSolid(Rect rect, Color color) { }
