@@ -87,9 +87,10 @@ namespace SmartQuestGenerator
                     continue;
 
                 // Both checks return early when the quest has no site; the completion check also
-                // when the site is no longer spawned in the world.
+                // when the site is no longer spawned in the world, and it is skipped once the
+                // timeout has failed the quest.
                 CheckQuestTimeout(quest);
-                CheckQuestCompletion(quest);
+                if (!quest.IsFailed) CheckQuestCompletion(quest);
             }
         }
 

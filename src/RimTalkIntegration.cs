@@ -127,10 +127,11 @@ namespace SmartQuestGenerator
             if (activeQuests.Count == 0)
             {
                 // With data but no running quest, progress is counted from the SideQuests list
-                // itself; for example, 4 completed out of 5 gives 4/5.
+                // itself; for example, 4 completed out of 5 gives 4/5. Only a full count says all
+                // are done.
                 var completedCount = data.SideQuests.Count(q => q.IsCompleted);
                 var totalCount = data.SideQuests.Count;
-                return $"支线任务进度: {completedCount}/{totalCount} (所有任务已完成)";
+                return $"支线任务进度: {completedCount}/{totalCount}" + (completedCount == totalCount ? " (所有任务已完成)" : "");
             }
 
             var result = "【当前任务】\n";

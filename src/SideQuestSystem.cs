@@ -46,6 +46,10 @@ namespace SmartQuestGenerator
         /// dictionary keys, which are also short labels.
         /// </summary>
         private string currentQuestChainColonist = null;
+        /// <summary>
+        /// The auto-mode request last started. While it runs, the daily check keeps the lock.
+        /// </summary>
+        private Task autoChainRequest;
 
         /// <summary>
         /// Registering in the constructor makes this the instance that GetSideQuestSystem returns
@@ -125,11 +129,11 @@ namespace SmartQuestGenerator
                         TryUnlockNextQuestAuto(data);
                     }
                 }
-                else
+                else if (autoChainRequest == null || autoChainRequest.IsCompleted)
                 {
-                    // No entry exists under the locked name, which is also the case while the
-                    // asynchronous request has not yet been registered. The lock is dropped so the
-                    // check below may pick a colonist.
+                    // No entry exists under the locked name and no request is running, so nothing
+                    // will be registered under it. The lock is dropped so the check below may pick
+                    // a colonist.
                     isGeneratingQuestChain = false;
                     currentQuestChainColonist = null;
                 }
@@ -186,7 +190,7 @@ namespace SmartQuestGenerator
             
             // PersonaService may return null; a fixed placeholder string is sent in that case.
             var personality = RimTalk.Data.PersonaService.GetPersonality(selected.Colonist) ?? "无";
-            _ = GenerateSideQuestsForPawnAuto(selected.Colonist, selected.Partner, personality);
+            autoChainRequest = GenerateSideQuestsForPawnAuto(selected.Colonist, selected.Partner, personality);
         }
         
         /// <summary>

@@ -242,8 +242,11 @@ namespace SmartQuestGenerator
                             Log.Message($"[SmartQuestGenerator] Trying fallback JSON extraction from response body");
                             // Last resort: searches the whole response body. Because the body
                             // parsed as JSON, the brace search normally returns it from its first
-                            // { to its last }.
-                            var fallback = ExtractJsonFromContent(responseBody);
+                            // { to its last }. A body in either shape above carried no model text,
+                            // so its envelope is not taken for the reply.
+                            var fallback = root.TryGetProperty("choices", out _) || root.TryGetProperty("response", out _)
+                                ? null
+                                : ExtractJsonFromContent(responseBody);
                             if (!string.IsNullOrWhiteSpace(fallback))
                             {
                                 Log.Message($"[SmartQuestGenerator] Fallback extraction successful, length: {fallback.Length}");

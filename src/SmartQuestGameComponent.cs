@@ -74,9 +74,14 @@ namespace SmartQuestGenerator
             if (pendingQuests.Count > 0)
             {
                 // The loop walks a copy and the shared list is cleared first, so entries added
-                // during registration stay queued for the next tick.
-                var toProcess = pendingQuests.ToList();
-                pendingQuests.Clear();
+                // during registration stay queued for the next tick. The copy and clear hold the
+                // list's lock, as background threads add to it.
+                List<(Pawn colonist, SideQuestData data)> toProcess;
+                lock (pendingQuests)
+                {
+                    toProcess = pendingQuests.ToList();
+                    pendingQuests.Clear();
+                }
                 foreach (var (colonist, data) in toProcess)
                 {
                     // Pairs with a null colonist or null data are dropped without being logged.
@@ -92,7 +97,10 @@ namespace SmartQuestGenerator
         // 供后台线程调用的入队方法
         public void EnqueueQuestData(Pawn colonist, SideQuestData data)
         {
-            pendingQuests.Add((colonist, data));
+            lock (pendingQuests)
+            {
+                pendingQuests.Add((colonist, data));
+            }
             Log.Message($"[SmartQuestGenerator] 任务已加入待处理队列，colonist={colonist?.LabelShort ?? "null"}");
         }
     }
