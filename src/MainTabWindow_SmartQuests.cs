@@ -547,18 +547,18 @@ namespace SmartQuestGenerator
                 {
                     hoveredQuestDescription = quest.QuestDescription;
 
-                    var sideQuestSys2 = SmartQuestGenerator.GetSideQuestSystem();
-                    if (sideQuestSys2 != null && !string.IsNullOrEmpty(quest.ColonistName))
+                    var sideQuestSys = SmartQuestGenerator.GetSideQuestSystem();
+                    if (sideQuestSys != null && !string.IsNullOrEmpty(quest.ColonistName))
                     {
                         var colonist = FindColonistByName(quest.ColonistName);
                         if (colonist != null)
                         {
-                            var sideQuestData2 = sideQuestSys2.GetSideQuestData(colonist);
-                            if (sideQuestData2 != null)
+                            var sideQuestData = sideQuestSys.GetSideQuestData(colonist);
+                            if (sideQuestData != null)
                             {
-                                if (quest.SideQuestIndex >= 0 && quest.SideQuestIndex < sideQuestData2.SideQuests.Count)
+                                if (quest.SideQuestIndex >= 0 && quest.SideQuestIndex < sideQuestData.SideQuests.Count)
                                 {
-                                    var sideQuest = sideQuestData2.SideQuests[quest.SideQuestIndex];
+                                    var sideQuest = sideQuestData.SideQuests[quest.SideQuestIndex];
                                     // This branch tests the side quest's own failure flag, not the
                                     // quest's.
                                     if (sideQuest.IsFailed)

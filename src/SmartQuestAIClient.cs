@@ -334,10 +334,10 @@ namespace SmartQuestGenerator
                 return "[" + string.Join(",", items) + "]";
             }
 
-            if (value is List<object> list2)
+            if (value is List<object> objects)
             {
                 var items = new List<string>();
-                foreach (var item in list2)
+                foreach (var item in objects)
                 {
                     items.Add(ValueToJson(item));
                 }
