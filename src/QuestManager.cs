@@ -251,21 +251,21 @@ namespace SmartQuestGenerator
             {
                 if (!string.IsNullOrEmpty(quest.PartnerName))
                 {
-                    bool hasC = false;
-                    bool hasP = false;
+                    bool hasColonist = false;
+                    bool hasPartner = false;
                     foreach (var pawn in questMap.mapPawns.FreeColonists)
                     {
-                        if (pawn.LabelShort == quest.ColonistName) hasC = true;
-                        if (pawn.LabelShort == quest.PartnerName) hasP = true;
+                        if (pawn.LabelShort == quest.ColonistName) hasColonist = true;
+                        if (pawn.LabelShort == quest.PartnerName) hasPartner = true;
                     }
                     // When a partner is named, both colonists must be free colonists on this map.
                     // Their absence keeps the quest open, and the message speaks of joining the
                     // fight.
-                    if (!hasC || !hasP)
+                    if (!hasColonist || !hasPartner)
                     {
                         string missing = "";
-                        if (!hasC && !hasP) missing = quest.ColonistName + "和" + quest.PartnerName;
-                        else if (!hasC) missing = quest.ColonistName;
+                        if (!hasColonist && !hasPartner) missing = quest.ColonistName + "和" + quest.PartnerName;
+                        else if (!hasColonist) missing = quest.ColonistName;
                         else missing = quest.PartnerName;
                         Messages.Message("任务'" + quest.QuestName + "'无法进行：需要" + missing + "参与战斗", MessageTypeDefOf.RejectInput, true);
                         return;
@@ -296,18 +296,18 @@ namespace SmartQuestGenerator
 
             if (!string.IsNullOrEmpty(quest.PartnerName))
             {
-                bool hasC = false;
-                bool hasP = false;
+                bool hasColonist = false;
+                bool hasPartner = false;
                 foreach (var c in colonists)
                 {
-                    if (c.LabelShort == quest.ColonistName) hasC = true;
-                    if (c.LabelShort == quest.PartnerName) hasP = true;
+                    if (c.LabelShort == quest.ColonistName) hasColonist = true;
+                    if (c.LabelShort == quest.PartnerName) hasPartner = true;
                 }
-                if (!hasC || !hasP)
+                if (!hasColonist || !hasPartner)
                 {
                     string missing = "";
-                    if (!hasC && !hasP) missing = quest.ColonistName + "和" + quest.PartnerName;
-                    else if (!hasC) missing = quest.ColonistName;
+                    if (!hasColonist && !hasPartner) missing = quest.ColonistName + "和" + quest.PartnerName;
+                    else if (!hasColonist) missing = quest.ColonistName;
                     else missing = quest.PartnerName;
                     Messages.Message("任务'" + quest.QuestName + "'无法进行：需要" + missing + "参与任务", MessageTypeDefOf.RejectInput, true);
                     return;
@@ -711,7 +711,7 @@ namespace SmartQuestGenerator
                         // more selects the high text. For example, 3 gives LowCompletion and 4
                         // gives HighCompletion. A missing ending or description gives an empty
                         // message.
-                        quest.CompletionMessage = record.CompletedCount < 4
+                        quest.CompletionMessage = !record.IsHighCompletion
                             ? record.EndingTask?.LowCompletion?.Description ?? ""
                             : record.EndingTask?.HighCompletion?.Description ?? "";
                     }
@@ -724,10 +724,10 @@ namespace SmartQuestGenerator
 
             // Looked up before the outcome is applied: a colonist who leaves is no longer found.
             Pawn colonist = FindColonistByName(quest.ColonistName);
-            var sqSys = SmartQuestGenerator.GetSideQuestSystem();
-            if (sqSys != null)
+            var sideQuestSystem = SmartQuestGenerator.GetSideQuestSystem();
+            if (sideQuestSystem != null)
             {
-                sqSys.OnQuestCompleted(quest);
+                sideQuestSystem.OnQuestCompleted(quest);
             }
 
             QuestEvents.Raise(colonist, quest, QuestEventType.TaskCompleted, quest.CompletionMessage);
@@ -768,10 +768,10 @@ namespace SmartQuestGenerator
 
             // Looked up before the outcome is applied: a colonist who leaves is no longer found.
             Pawn colonist = FindColonistByName(quest.ColonistName);
-            var sqSys = SmartQuestGenerator.GetSideQuestSystem();
-            if (sqSys != null)
+            var sideQuestSystem = SmartQuestGenerator.GetSideQuestSystem();
+            if (sideQuestSystem != null)
             {
-                sqSys.OnQuestFailed(quest);
+                sideQuestSystem.OnQuestFailed(quest);
             }
 
             // The reason is appended in parentheses only when it is non-empty.
@@ -864,10 +864,10 @@ namespace SmartQuestGenerator
                 SendQuestCompleteLetter(quest, false, "任务已放弃");
             }
 
-            var sqSys = SmartQuestGenerator.GetSideQuestSystem();
-            if (sqSys != null)
+            var sideQuestSystem = SmartQuestGenerator.GetSideQuestSystem();
+            if (sideQuestSystem != null)
             {
-                sqSys.OnQuestFailed(quest);
+                sideQuestSystem.OnQuestFailed(quest);
             }
 
             QuestEvents.Raise(colonist, quest, QuestEventType.TaskFailed, "任务已放弃");

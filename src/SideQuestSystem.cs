@@ -480,7 +480,7 @@ namespace SmartQuestGenerator
         private string GetEndingDescription(SideQuestData data)
         {
             if (data.EndingTask == null) return "";
-            if (data.CompletedCount >= 4)
+            if (data.IsHighCompletion)
                 return data.EndingTask.HighCompletion?.Description ?? "";
             else
                 return data.EndingTask.LowCompletion?.Description ?? "";
@@ -603,7 +603,7 @@ namespace SmartQuestGenerator
             string typeStr = data.EndingTask.Type.ToChinese();
             string title = $"{colonist.LabelShort} - {typeStr}";
             string description = data.EndingTask.Task;
-            string result = data.CompletedCount >= 4 
+            string result = data.IsHighCompletion 
                 ? data.EndingTask.HighCompletion?.Description ?? ""
                 : data.EndingTask.LowCompletion?.Description ?? "";
             
@@ -763,7 +763,7 @@ namespace SmartQuestGenerator
             
             if (success)
             {
-                outcome = data.CompletedCount >= 4 ? data.EndingTask.HighCompletion : data.EndingTask.LowCompletion;
+                outcome = data.IsHighCompletion ? data.EndingTask.HighCompletion : data.EndingTask.LowCompletion;
             }
             else
             {
@@ -792,7 +792,7 @@ namespace SmartQuestGenerator
                 // Traits are granted only for a successful ending with at least four completed
                 // side quests. That includes a colonist who stays only because LockFate overrides
                 // a departure.
-                if (success && data.CompletedCount >= 4)
+                if (success && data.IsHighCompletion)
                 {
                     AddEndingTraits(colonist, true);
                     if (lockFate)
@@ -1341,7 +1341,7 @@ namespace SmartQuestGenerator
             // ending_high_completion, ending_low_completion, description, stay_in_colony) are
             // exactly the ones ParseAIResponse reads, so renaming one side requires renaming the
             // other. The listed type labels are what ParseFromChinese receives.
-            string prompt2 = "你是一个创意叙事助手。请根据以下人格信息和关系，为游戏角色" + colonist.LabelShort + "生成支线任务。\n\n" +
+            return "你是一个创意叙事助手。请根据以下人格信息和关系，为游戏角色" + colonist.LabelShort + "生成支线任务。\n\n" +
                 "任务要求：\n" +
                 "1. 支线任务共5个，随好感度解锁，对世界影响小，需前后关联\n" +
                 "2. 任务类型：搜集资源、攻打指定地点、救助他人（分社交/智识/近战/医疗）、到达指定地点\n" +
@@ -1362,7 +1362,6 @@ namespace SmartQuestGenerator
                 "- stay_in_colony必须是布尔值：true表示留在殖民地，false表示离开\n" +
                 "- ending_high_completion和ending_low_completion中的description都要填写\n" +
                 "- side_quests数组必须包含5个任务";
-            return prompt2;
         }
 
         /// <summary>
@@ -1507,7 +1506,7 @@ namespace SmartQuestGenerator
             
             if (partnerData.EndingTask.IsCompleted)
             {
-                if (partnerData.CompletedCount >= 4 && endingTask.HighCompletion != null)
+                if (partnerData.IsHighCompletion && endingTask.HighCompletion != null)
                 {
                     if (!string.IsNullOrEmpty(endingTask.HighCompletion.Description))
                     {

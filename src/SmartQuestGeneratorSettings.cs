@@ -91,19 +91,14 @@ namespace SmartQuestGenerator
         public string GetModel()
         {
             if (string.IsNullOrWhiteSpace(ModelName)) {
-                string result;
                 switch (Provider) {
                     case SQGAIProvider.SiliconFlow:
-                        result = "Qwen/Qwen2.5-7B-Instruct";
-                        break;
+                        return "Qwen/Qwen2.5-7B-Instruct";
                     case SQGAIProvider.Local:
-                        result = "llama3";
-                        break;
+                        return "llama3";
                     default:
-                        result = "gpt-3.5-turbo";
-                        break;
+                        return "gpt-3.5-turbo";
                 }
-                return result;
             }
             return ModelName;
         }
