@@ -711,9 +711,9 @@ namespace SmartQuestGenerator
                         // more selects the high text. For example, 3 gives LowCompletion and 4
                         // gives HighCompletion. A missing ending or description gives an empty
                         // message.
-                        quest.CompletionMessage = !record.IsHighCompletion
-                            ? record.EndingTask?.LowCompletion?.Description ?? ""
-                            : record.EndingTask?.HighCompletion?.Description ?? "";
+                        quest.CompletionMessage = record.IsHighCompletion
+                            ? record.EndingTask?.HighCompletion?.Description ?? ""
+                            : record.EndingTask?.LowCompletion?.Description ?? "";
                     }
                 }
             }

@@ -603,9 +603,7 @@ namespace SmartQuestGenerator
             string typeStr = data.EndingTask.Type.ToChinese();
             string title = $"{colonist.LabelShort} - {typeStr}";
             string description = data.EndingTask.Task;
-            string result = data.IsHighCompletion 
-                ? data.EndingTask.HighCompletion?.Description ?? ""
-                : data.EndingTask.LowCompletion?.Description ?? "";
+            string result = GetEndingDescription(data);
             
             var questManager = Current.Game?.GetComponent<QuestManager>();
             if (questManager == null)
